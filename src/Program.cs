@@ -17,13 +17,13 @@ class Program
         DateTime MPCORBDate = DateTime.Now.AddDays(-10);
 
         string DownloadLocation = WorkingDirectory + "\\MPCORB.DAT.gz";
-        string MPCORBURL = "https://www.minorplanetcenter.net/iau/MPCORB/MPCORB.DAT.gz";
+        string MPCORBURL = Environment.GetEnvironmentVariable("MPCORB_URL") ?? "https://www.minorplanetcenter.net/iau/MPCORB/MPCORB.DAT.gz";
         string Astrometrica = WorkingDirectory + "\\Astrometrica.exe";
 
         string configDirectory = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\Astrometrica";
 
-        string ManifestURL = "https://updates.example/content/distributables/astrometrica/manifest.txt";
-        string UpdateFilesURLBase = "https://updates.example/content/distributables/astrometrica/";
+        string UpdateFilesURLBase = Environment.GetEnvironmentVariable("UPDATE_FILES_URL_BASE") ?? "https://updates.example/content/distributables/astrometrica/";
+        string ManifestURL = UpdateFilesURLBase + "manifest.txt";
 
         //Make sure local Astrometrica directory exists
         if (!Directory.Exists(configDirectory))
