@@ -162,13 +162,16 @@ public class LauncherTests
     }
 
     [Fact]
-    public void LaunchesEvenWhenTheManifestCannotBeHad()
+    public void MakesTheSettingsFolderAndLaunchesAstrometricaEvenWhenTheManifestCannotBeHad()
     {
         string folder = NewInstall();
         File.WriteAllText(Path.Combine(folder, "Catalogs", "MPCORB.DAT"), Orbits);
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "Astrometrica.exe"), Path.Combine(folder, "Astrometrica.exe"));
 
         string output = Run(folder);
 
-        Assert.Matches("Error reading manifest(.|\n)*Launching Astrometrica", output);
+        Assert.Contains("Error reading manifest", output);
+        Assert.EndsWith("Launching Astrometrica\nAstrometrica stand-in started in " + folder + "\n", output);
+        Assert.True(Directory.Exists(Path.Combine(folder, "..", "data", "Astrometrica")));
     }
 }
