@@ -30,7 +30,8 @@ public class LauncherTests
     }
 
     //Run the built launcher under Mono in the given folder, with no key to press, and return what it printed;
-    //both servers point at the given address, and the local settings go to a data folder beside the given folder
+    //both servers point at the given address (by default a loopback port where nothing listens),
+    //and the local settings go to a data folder beside the given folder
     static string Run(string folder, string server = "http://127.0.0.1:9/")
     {
         var start = new ProcessStartInfo("mono", Path.Combine(AppContext.BaseDirectory, "Launcher.exe"))
