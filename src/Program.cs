@@ -58,6 +58,7 @@ class Program
         if (TimeSinceUpDate.Days > 2)
         {
             Console.WriteLine("MPCORB out of date, downloading update");
+            bool downloadComplete = false;
 
             using (var httpClient = new HttpClient())
             {
@@ -79,6 +80,7 @@ class Program
                             Console.WriteLine("Downloading " + fileSize + " bytes");
                             await downloadStream.CopyToAsync(FileWriter);
                             Console.WriteLine("Download Complete");
+                            downloadComplete = true;
                         }
                     }
                 }
@@ -99,14 +101,15 @@ class Program
                 }
             }
 
-            //Decompress downloaded file
+            //Decompress downloaded file, once the download is complete
             FileInfo fileToDecompress = new FileInfo(DownloadLocation);
+            if (downloadComplete)
             using (FileStream originalFileStream = fileToDecompress.OpenRead())
             {
                 try
                 {
 
-                    using (FileStream decompressedFileStream = File.Create(MPCORBLocation))
+                    using (FileStream decompressedFileStream = File.Create(MPCORBLocation + ".tmp")) //keep the old MPCORB.DAT until the new one is whole
                     {
                         using (GZipStream decompressionStream = new GZipStream(originalFileStream, CompressionMode.Decompress))
                         {
@@ -114,6 +117,8 @@ class Program
                             Console.WriteLine("Decompressed: {0}", fileToDecompress.Name);
                         }
                     }
+                    File.Delete(MPCORBLocation);
+                    File.Move(MPCORBLocation + ".tmp", MPCORBLocation);
 
                 }
                 catch (Exception e)
@@ -137,7 +142,7 @@ class Program
         {
             using (HttpClient client = new HttpClient()) //make sure we've setup our HttpClient
             {
-                HttpClient httpClient = new HttpClient();
+                HttpClient httpClient = client;
                 var manifestText = await httpClient.GetStringAsync(ManifestURL); //Download our manifest
                 List<KeyValuePair<string, DateTime>> manifest = new List<KeyValuePair<string, DateTime>>(); // trhis will hold our manfest
 
@@ -173,7 +178,7 @@ class Program
                         //Check if current file exists, if it does not exist, add it
                         if (File.Exists(filelocation))
                         {
-                            currentVersionDate = File.GetCreationTime(filelocation);
+                            currentVersionDate = File.GetLastWriteTime(filelocation);
                         }
 
                         //If the file is out of date, download the new file

@@ -133,6 +133,24 @@ public class LauncherTests
     }
 
     [Fact]
+    public void KeepsTheOldMPCORBWhenTheArchiveIsCorrupt()
+    {
+        string folder = NewInstall();
+        string mpcorb = Path.Combine(folder, "Catalogs", "MPCORB.DAT");
+        File.WriteAllText(mpcorb, "old orbits");
+        File.SetLastWriteTime(mpcorb, DateTime.Now.AddDays(-5));
+
+        string output;
+        using (var server = new FileServer(new Dictionary<string, byte[]> { ["/MPCORB.DAT.gz"] = Encoding.ASCII.GetBytes(Orbits) }))
+        {
+            output = Run(folder, server.Address);
+        }
+
+        Assert.Contains("Error extracting files", output);
+        Assert.Equal("old orbits", File.ReadAllText(mpcorb));
+    }
+
+    [Fact]
     public void UpdatesTheFilesThatTheManifestLists()
     {
         string folder = NewInstall();
@@ -163,14 +181,14 @@ public class LauncherTests
     }
 
     [Fact]
-    public void MakesTheSettingsFolderAndLaunchesAstrometricaEvenWhenTheManifestCannotBeHad()
+    public void MakesTheSettingsFolderAndLaunchesAstrometricaEvenWhenNeitherServerCanBeHad()
     {
         string folder = NewInstall();
-        File.WriteAllText(Path.Combine(folder, "Catalogs", "MPCORB.DAT"), Orbits);
         File.Copy(Path.Combine(AppContext.BaseDirectory, "Astrometrica.exe"), Path.Combine(folder, "Astrometrica.exe"));
 
         string output = Run(folder);
 
+        Assert.Contains("An error occured downloading the file", output);
         Assert.Contains("Error reading manifest", output);
         Assert.EndsWith("Launching Astrometrica\nAstrometrica stand-in started in " + folder + "\n", output);
         Assert.True(Directory.Exists(Path.Combine(folder, "..", "data", "Astrometrica")));
