@@ -142,8 +142,7 @@ class Program
         {
             using (HttpClient client = new HttpClient()) //make sure we've setup our HttpClient
             {
-                HttpClient httpClient = client;
-                var manifestText = await httpClient.GetStringAsync(ManifestURL); //Download our manifest
+                var manifestText = await client.GetStringAsync(ManifestURL); //Download our manifest
                 List<KeyValuePair<string, DateTime>> manifest = new List<KeyValuePair<string, DateTime>>(); // trhis will hold our manfest
 
                 //comb through the rows, turning our manifest into a list of KeyValue pairs where the key is the filename and the value is the date the file was last updated.
